@@ -65,7 +65,7 @@ namespace UnityEngine {
         internal List<Component> components = new List<Component>();
         public string name;
         public bool activeSelf { get; private set; } = true;
-        public bool activeInHierarchy => activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
+        internal bool activeInHierarchy => activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
         public Transform transform => (Transform)components[0];
 
         public GameObject(string name) {
