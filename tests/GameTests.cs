@@ -20,8 +20,9 @@ public class GameTests : IDisposable {
         root.SetActive(false);
     }
 
-    private void click(string command) {
-        Example.Do(root, command);
+    // 如在例子里键入一条命令
+    private void type(string line) {
+        Example.Do(root, line);
     }
 
     // 屏幕上该路径的那一行，隐藏时为 null
@@ -43,9 +44,12 @@ public class GameTests : IDisposable {
             int bad = y > 540 - reach ? 1 : 0, good = 0;
             foreach (var e in enemies) {
                 float dx = Math.Abs(e.localPosition.x - x), dy = Math.Abs(e.localPosition.y - y);
-                if (dx < reach && dy < reach && !e.eaten) {
+                if (dx >= reach || dy >= reach) {
+                    continue;
+                }
+                if (!e.eaten) {
                     bad++;
-                } else if (dx < reach && dy < reach) {
+                } else {
                     good += dx < reach - 8 && dy < reach - 8 ? 1 : 2;
                 }
             }
@@ -99,53 +103,53 @@ public class GameTests : IDisposable {
 
     [Fact]
     public void StartShowsPlayerAndAWave() {
-        click("start");
+        type("start");
         Assert.Equal("canvas/player (0, -300) 100x100 white", line("player"));
         List<Transform> wave = shown("goEnemy");
         Assert.Equal(3, wave.Select(e => e.localPosition.x).Distinct().Count());
         Assert.All(wave, e => Assert.Equal(0, (e.localPosition.x + 310) % 124));
         Assert.All(wave, e => Assert.Equal(540, e.localPosition.y));
         Assert.Single(wave, e => e.GetComponent<Image>().color == Color.red);
-        click("wait 1");
+        type("wait 1");
         Assert.EndsWith("\"00:01\"", line("top/time"));
     }
 
     [Fact]
     public void StopPausesAndResumes() {
-        click("start");
-        click("stop");
+        type("start");
+        type("stop");
         Assert.EndsWith("\"stop\"", line("tips/text"));
         string held = line("goEnemy/enemy") + line("top/time") + line("player");
         Example.Drag(root, 100, 0);
-        click("wait 2");
+        type("wait 2");
         Assert.Equal(held, line("goEnemy/enemy") + line("top/time") + line("player"));
         Assert.Null(line("tips"));
-        click("stop");
+        type("stop");
         Assert.EndsWith("\"go on\"", line("tips/text"));
-        click("wait 1");
+        type("wait 1");
         Assert.NotEqual(held, line("goEnemy/enemy") + line("top/time") + line("player"));
     }
 
     [Fact]
     public void TempShowsThenHidesThePanel() {
-        click("temp");
+        type("temp");
         Assert.NotNull(line("temp"));
-        click("temp");
+        type("temp");
         Assert.Null(line("temp"));
     }
 
     [Fact]
     public void DragMovesThePlayerInsideTheScreen() {
-        click("start");
-        click("drag 100 50");
+        type("start");
+        type("drag 100 50");
         Assert.StartsWith("canvas/player (100, -250) ", line("player"));
-        click("drag 1000 -1000");
+        type("drag 1000 -1000");
         Assert.StartsWith("canvas/player (310, -490) ", line("player"));
     }
 
     [Fact]
     public void EnemiesFallInWavesAndAreUsedAgain() {
-        click("start");
+        type("start");
         run(1);
         Assert.All(shown("goEnemy"), e => Assert.Equal(440, e.localPosition.y, 1));
         run(1.75f);
@@ -160,7 +164,7 @@ public class GameTests : IDisposable {
 
     [Fact]
     public void RedGrowsGreenShrinks() {
-        click("start");
+        type("start");
         feed(Color.red, 11);
         Assert.EndsWith("\"11\"", line("top/size"));
         Assert.Contains(" 110x110 ", line("player"));
@@ -171,7 +175,7 @@ public class GameTests : IDisposable {
 
     [Fact]
     public void BulletsFireFromSize18() {
-        click("start");
+        type("start");
         Transform bullet = feed(Color.red, 18).Single();
         Vector3 p = player.localPosition;
         Assert.Equal($"canvas/goBullet/bullet ({p.x}, {p.y + 100}) 10x90 white", line("goBullet/bullet"));
@@ -197,7 +201,7 @@ public class GameTests : IDisposable {
 
     [Fact]
     public void TimerCountsAndRestartsTheRoundAfterAnHour() {
-        click("start");
+        type("start");
         run(61);
         Assert.EndsWith("\"01:01\"", line("top/time"));
         run(3540.5f);
@@ -209,10 +213,10 @@ public class GameTests : IDisposable {
 
     [Fact]
     public void BackQuitsOnAndroidOnly() {
-        click("back");
+        type("back");
         Assert.False(Application.quitAsked);
         Application.platform = RuntimePlatform.Android;
-        click("back");
+        type("back");
         Application.platform = RuntimePlatform.LinuxPlayer;
         Assert.True(Application.quitAsked);
     }
@@ -220,20 +224,20 @@ public class GameTests : IDisposable {
     [Fact]
     public void RoundEndsUnder3AndOver28() {
         string held() => line("player") + line("top/time") + string.Concat(shown("goEnemy").Select(e => e.localPosition));
-        click("start");
+        type("start");
         foreach ((Color eat, string tip, string last) in new[] { (Color.green, "lose", "3"), (Color.red, "win", "28") }) {
             feed(eat, 0);
             Assert.EndsWith($"\"{tip}\"", line("tips/text"));
             Assert.EndsWith($"\"{last}\"", line("top/size"));
             string over = held();
-            click("stop");
+            type("stop");
             Assert.EndsWith($"\"{tip}\"", line("tips/text"));
             Example.Drag(root, 100, 100);
-            click("wait 1");
+            type("wait 1");
             Assert.Equal(over, held());
             // 新的一回合：旧的敌人和子弹都隐藏
             Assert.Equal(tip == "win", shown("goBullet").Any());
-            click("start");
+            type("start");
             Assert.EndsWith("\"10\"", line("top/size"));
             Assert.Equal(new float[] { 540, 540, 540 }, shown("goEnemy").Select(e => e.localPosition.y));
             Assert.Empty(shown("goBullet"));
@@ -242,9 +246,9 @@ public class GameTests : IDisposable {
 
     [Fact]
     public void GrowingMovesTheEdgeInAndBulletsStopUnder18() {
-        click("start");
+        type("start");
         feed(Color.red, 18);
-        click("drag 1000 1000");
+        type("drag 1000 1000");
         Assert.StartsWith("canvas/player (270, 450) ", line("player"));
         feed(Color.green, 17);
         for (int i = 0; i < 3 * Example.FPS; i++) {
