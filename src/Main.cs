@@ -224,10 +224,10 @@ public class Main : MonoBehaviour
     }
 
     public void OnEndDrag(PointerEventData data) {
+        _bGeginDrag = false;
         if (!_bMove || _bOver) {
             return;
         }
-        _bGeginDrag = false;
     }
 
 

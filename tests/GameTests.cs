@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using Xunit;
 
@@ -145,6 +146,16 @@ public class GameTests : IDisposable {
         Assert.StartsWith("canvas/player (100, -250) ", line("player"));
         type("drag 1000 -1000");
         Assert.StartsWith("canvas/player (310, -490) ", line("player"));
+        // 暂停时松手：继续后再拖，从玩家现在的位置起
+        Main main = root.GetComponent<Main>();
+        PointerEventData held = new PointerEventData { position = new Vector2(-10, 0) };
+        main.OnBeginDrag(held);
+        main.OnDrag(held);
+        type("stop");
+        main.OnEndDrag(held);
+        type("stop");
+        type("drag 0 10");
+        Assert.StartsWith("canvas/player (300, -480) ", line("player"));
     }
 
     [Fact]
