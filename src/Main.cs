@@ -45,7 +45,7 @@ public class Main : MonoBehaviour
     private Vector2 _vPre;
 
     // 开始拖拽
-    private bool _bGeginDrag;
+    private bool _bBeginDrag;
     // 是否运动中
     private bool _bMove;
     // 是否结束
@@ -190,10 +190,10 @@ public class Main : MonoBehaviour
     #endregion
 
     public void OnBeginDrag(PointerEventData data) {
-        if (_bGeginDrag || !_bMove || _bOver) {
+        if (_bBeginDrag || !_bMove || _bOver) {
             return;
         }
-        _bGeginDrag = true;
+        _bBeginDrag = true;
         // 开始移动
         _vPre = _player.localPosition;
 
@@ -224,7 +224,7 @@ public class Main : MonoBehaviour
     }
 
     public void OnEndDrag(PointerEventData data) {
-        _bGeginDrag = false;
+        _bBeginDrag = false;
         if (!_bMove || _bOver) {
             return;
         }
