@@ -21,7 +21,7 @@ public class Main : MonoBehaviour
     private const int IBULLETWIDTH = 10;
     // 大小上下限
     private const int IMAX = 28;
-    private const int IMIn = 3;
+    private const int IMIN = 3;
     // 子弹出现时大小
     private const int ILIMIT = 18;
     // 据中心点距离，可视范围
@@ -417,7 +417,7 @@ public class Main : MonoBehaviour
             _bBullet = false;
         }
         bool bOver = false;
-        if (_iSize < IMIn) {
+        if (_iSize < IMIN) {
             showTips("lose");
             bOver = true;
         } else if (_iSize > IMAX) {
