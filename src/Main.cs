@@ -236,7 +236,7 @@ public class Main : MonoBehaviour
         _iMoveDis = 0;
         _iTime = 0;
         // 恢复初始大小
-        _iSize = IBULLETWIDTH;
+        _iSize = 10;
         _bMove = true;
         _bOver = false;
         // 子弹未出现
