@@ -473,7 +473,7 @@ public class Main : MonoBehaviour
 
         for (int i = 0; i < ls.Length; i++) {
             int item = ls[i];
-            if (item < IBULLETWIDTH) {
+            if (item < 10) {
                 str += "0" + item.ToString();
             } else {
                 str += item.ToString();
